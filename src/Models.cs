@@ -5,6 +5,54 @@ namespace Emby115Offline;
 
 public sealed record RenameRecord(string FileId, string Before, string After);
 
+/// <summary>
+/// One work: its 115 folder, the links sent for it and their tasks, and how far organizing got.
+/// </summary>
+public sealed class WorkRecord
+{
+    public string Id { get; set; } = string.Empty;
+    public string Title { get; set; } = string.Empty;
+    public string OriginalTitle { get; set; } = string.Empty;
+    public string SourceKey { get; set; } = string.Empty;
+    public string SourceUrl { get; set; } = string.Empty;
+    public string PosterUrl { get; set; } = string.Empty;
+    public string PosterFileName { get; set; } = string.Empty;
+    public string Description { get; set; } = string.Empty;
+    public List<string> Actors { get; set; } = [];
+    public string ReleaseDate { get; set; } = string.Empty;
+    public string Studio { get; set; } = string.Empty;
+    public double Rating { get; set; }
+    public int Votes { get; set; }
+    public string Year { get; set; } = string.Empty;
+    public string Category { get; set; } = string.Empty;
+    public string FolderName { get; set; } = string.Empty;
+    public string FolderCid { get; set; } = string.Empty;
+    public List<string> Links { get; set; } = [];
+    public List<OfflineTaskRecord> Tasks { get; set; } = [];
+    public DateTimeOffset? LastSyncAt { get; set; }
+    public string OrganizationStatus { get; set; } = string.Empty;
+    public string OrganizationError { get; set; } = string.Empty;
+    public DateTimeOffset? OrganizationLastAttempt { get; set; }
+    public DateTimeOffset? OrganizedAt { get; set; }
+    public int OrganizedTaskCount { get; set; }
+    public List<RenameRecord> RenamedFiles { get; set; } = [];
+}
+
+/// <summary>
+/// One link's 115 offline task. VerifiedAt is set once 115's task list has shown the task.
+/// </summary>
+public sealed class OfflineTaskRecord
+{
+    public string Link { get; set; } = string.Empty;
+    public string InfoHash { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public int RawStatus { get; set; }
+    public string Status { get; set; } = string.Empty;
+    public double Percent { get; set; }
+    public DateTimeOffset? VerifiedAt { get; set; }
+    public DateTimeOffset? LastUpdated { get; set; }
+}
+
 public static class TaskStore
 {
     private static readonly object Gate = new();

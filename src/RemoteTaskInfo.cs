@@ -1,22 +1,11 @@
 using MediaBrowser.Common.Plugins;
 using MediaBrowser.Model.Plugins;
 using MediaBrowser.Model.Serialization;
-using Emby115Offline.Configuration;
 using System.Net.Http;
 using System.Text.Json;
-using Emby115Offline.Services;
 using MediaBrowser.Controller;
-using MediaBrowser.Controller.Entities;
-using MediaBrowser.Controller.Library;
-using MediaBrowser.Controller.Providers;
-using MediaBrowser.Model.IO;
 using System.Security.Cryptography;
 using MediaBrowser.Controller.Plugins;
-using MediaBrowser.Controller.LiveTv;
-using MediaBrowser.Controller.Dto;
-using MediaBrowser.Model.Dto;
-using MediaBrowser.Model.Querying;
-using MediaBrowser.Model.Tasks;
 
 namespace Emby115Offline;
 

@@ -176,4 +176,106 @@ namespace Emby115Offline.Api
     {
         public string Script { get; set; } = string.Empty;
     }
+
+    /// <summary>
+    /// One work as the userscript sends it to Submit, and as the whole-site queue keeps it.
+    /// </summary>
+    public sealed class SubmitPayload
+    {
+        public string Title { get; set; } = string.Empty;
+
+        public string OriginalTitle { get; set; } = string.Empty;
+
+        public string Year { get; set; } = string.Empty;
+
+        public string Category { get; set; } = string.Empty;
+
+        public string Description { get; set; } = string.Empty;
+
+        public List<string> Links { get; set; } = new();
+
+        public string SourceKey { get; set; } = string.Empty;
+
+        public string SourceUrl { get; set; } = string.Empty;
+
+        public string PosterUrl { get; set; } = string.Empty;
+
+        /// <summary>
+        /// The poster as the browser fetched it, Base64 or a data: URL.
+        /// </summary>
+        public string PosterData { get; set; } = string.Empty;
+
+        public List<string> Actors { get; set; } = new();
+
+        public string ReleaseDate { get; set; } = string.Empty;
+
+        public string Studio { get; set; } = string.Empty;
+
+        public double Rating { get; set; }
+
+        public int Votes { get; set; }
+    }
+
+    public sealed class SubmitResponse
+    {
+        public bool Success { get; set; }
+
+        public string Message { get; set; } = string.Empty;
+
+        public string WorkId { get; set; } = string.Empty;
+
+        public string FolderName { get; set; } = string.Empty;
+
+        public string FolderCid { get; set; } = string.Empty;
+
+        public int AddedCount { get; set; }
+
+        public int SkippedCount { get; set; }
+
+        public int VerifiedCount { get; set; }
+
+        public int CompletedCount { get; set; }
+
+        public int FailedCount { get; set; }
+
+        public int PendingCount { get; set; }
+
+        public List<OfflineTaskRecord> Tasks { get; set; } = new();
+    }
+
+    /// <summary>
+    /// Action is "prepare" with Items, or "pause", "resume" or "cancel" with QueueId.
+    /// </summary>
+    public sealed class CollectionCommand
+    {
+        public string Action { get; set; } = string.Empty;
+
+        public string QueueId { get; set; } = string.Empty;
+
+        public List<SubmitPayload> Items { get; set; } = new();
+    }
+
+    /// <summary>
+    /// The whole-site queue's state and counts; QueueId is empty when there is no queue.
+    /// </summary>
+    public sealed class CollectionResponse
+    {
+        public bool Success { get; set; }
+
+        public string Message { get; set; } = string.Empty;
+
+        public string QueueId { get; set; } = string.Empty;
+
+        public string State { get; set; } = string.Empty;
+
+        public int Total { get; set; }
+
+        public int Done { get; set; }
+
+        public int Failed { get; set; }
+
+        public int Pending { get; set; }
+
+        public string LastMessage { get; set; } = string.Empty;
+    }
 }
