@@ -105,6 +105,11 @@ namespace MediaBrowser.Common.Plugins
         public abstract Guid Id { get; }
         public abstract string Name { get; }
         public virtual string Description => "";
+        public abstract Type ConfigurationType { get; }
+        public abstract BasePluginConfiguration GetConfiguration();
+
+        /// <summary>Replaces the configuration and saves it, as the server's configuration endpoint does.</summary>
+        public abstract void UpdateConfiguration(BasePluginConfiguration configuration);
     }
 
     /// <summary>
@@ -125,6 +130,15 @@ namespace MediaBrowser.Common.Plugins
                 ? (TConfigurationType)xmlSerializer.DeserializeFromFile(typeof(TConfigurationType), ConfigurationFilePath)
                 : new TConfigurationType();
             protected set => _configuration = value;
+        }
+
+        public override Type ConfigurationType => typeof(TConfigurationType);
+        public override BasePluginConfiguration GetConfiguration() => Configuration;
+
+        public override void UpdateConfiguration(BasePluginConfiguration configuration)
+        {
+            Configuration = (TConfigurationType)configuration;
+            SaveConfiguration();
         }
 
         public virtual void SaveConfiguration() => xmlSerializer.SerializeToFile(Configuration, ConfigurationFilePath);
