@@ -57,6 +57,8 @@ public sealed class Cloud115Server : IAsyncDisposable
         return server;
     }
 
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
     public async ValueTask DisposeAsync() => await _app.DisposeAsync();
 
     private void Map(WebApplication app)

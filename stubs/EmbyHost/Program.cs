@@ -93,9 +93,9 @@ async Task<object> BindAsync(HttpRequest request, Type type)
     {
         foreach (var (name, value) in await request.ReadFormAsync()) values[name] = value.ToString();
     }
-    else if (request.HasJsonContentType())
+    else if (request.HasJsonContentType() && await new StreamReader(request.Body).ReadToEndAsync() is { Length: > 0 } text)
     {
-        using var body = await JsonDocument.ParseAsync(request.Body);
+        using var body = JsonDocument.Parse(text);
         if (body.RootElement.ValueKind == JsonValueKind.Object)
         {
             foreach (var property in body.RootElement.EnumerateObject())

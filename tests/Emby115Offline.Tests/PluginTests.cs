@@ -117,4 +117,15 @@ public sealed class PluginTests
         Assert.Equal("封面不是受支持的图片，未将错误页保存为海报。", refused.Message);
         Assert.Equal("作品不存在。", Send("missing", "x").Message);
     }
+
+    [Fact]
+    public async Task PagesAndUserscriptResolveFromTheAssembly()
+    {
+        await using var host = TestHost.Start();
+        var script = ((UserScriptResponse)new OfflineService().Get(new UserScriptRequest())).Script;
+        Assert.StartsWith("// ==UserScript==", script);
+        Assert.Contains("// ==/UserScript==", script);
+        foreach (var page in host.Plugin.GetPages())
+            Assert.NotNull(typeof(Plugin).Assembly.GetManifestResourceStream(page.EmbeddedResourcePath));
+    }
 }
