@@ -44,6 +44,7 @@ public sealed class CollectionQueueTests
         Assert.True(Send(new { Action = "resume", QueueId = queueId }).Success);
         await CollectionQueue.Current.RunNextAsync(default);
         Assert.Equal(1, CollectionQueue.Current.Status().Done);
+        Assert.False(Send(new { Action = "cancel", QueueId = queueId }).Success);
 
         Assert.False(Send(new { Action = "prepare", Items = Array.Empty<object>() }).Success);
         var oversized = (CollectionResponse)Service.Post(new CollectionRequest { Payload = new string(' ', 24 * 1024 * 1024 + 1) });
