@@ -109,9 +109,9 @@ public sealed class P115Client
         var init = await SendAsync(HttpMethod.Post, $"{Upload}/3.0/sampleinitupload.php",
             Form(("userid", _userId), ("filename", name), ("filesize", bytes.Length.ToString()), ("target", "U_1_" + cid)), ct);
         var form = new MultipartFormDataContent();
-        foreach (var (field, key) in new[] { ("name", ""), ("key", "object"), ("policy", "policy"), ("OSSAccessKeyId", "accessid"), ("success_action_status", ""), ("callback", "callback"), ("signature", "signature") })
+        foreach (var (field, value) in new[] { ("name", name), ("key", Text(init, "object")), ("policy", Text(init, "policy")), ("OSSAccessKeyId", Text(init, "accessid")), ("success_action_status", "200"), ("callback", Text(init, "callback")), ("signature", Text(init, "signature")) })
         {
-            form.Add(new StringContent(field switch { "name" => name, "success_action_status" => "200", _ => Text(init, key) }), field);
+            form.Add(new StringContent(value), field);
         }
         form.Add(new ByteArrayContent(bytes), "file", name);
         await SendAsync(HttpMethod.Post, Text(init, "host"), form, ct);
@@ -138,7 +138,7 @@ public sealed class P115Client
         using var response = await Http.SendAsync(request, ct);
         var body = await response.Content.ReadAsStringAsync(ct);
         JsonElement root;
-        try { root = JsonDocument.Parse(body).RootElement; }
+        try { root = JsonSerializer.Deserialize<JsonElement>(body); }
         catch (JsonException) { throw new InvalidOperationException($"115接口返回了无法识别的内容（HTTP {(int)response.StatusCode}）。"); }
         if (!IsSuccess(root)) throw new InvalidOperationException(ErrorText(root));
         return root;
