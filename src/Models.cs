@@ -136,10 +136,14 @@ public static class TaskStore
     private static List<WorkRecord> ReadUnsafe()
     {
         if (!File.Exists(StorePath)) return [];
-        // Unlike GetAll, a corrupt file reads as empty here and is then overwritten by the
-        // following write.
+        // As in GetAll, a corrupt file is moved aside before it reads as empty, so the following
+        // write does not overwrite it.
         try { return JsonSerializer.Deserialize<List<WorkRecord>>(File.ReadAllText(StorePath), JsonOptions) ?? []; }
-        catch { return []; }
+        catch
+        {
+            File.Move(StorePath, StorePath + ".corrupt-" + DateTime.Now.ToString("yyyyMMddHHmmss"), true);
+            return [];
+        }
     }
 
     private static void WriteUnsafe(List<WorkRecord> all)

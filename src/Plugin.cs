@@ -174,7 +174,7 @@ public sealed class PluginConfiguration : BasePluginConfiguration
     public string Cookie { get; set; } = string.Empty;
     public string CookieProtected { get; set; } = string.Empty;
     public bool ClearCookie { get; set; }
-    public string ParentCid { get; set; } = "3553552461148980400";
+    public string ParentCid { get; set; } = "0";
     public string ParentFolderName { get; set; } = string.Empty;
     public int MaxLinksPerWork { get; set; } = 30;
     public bool AutoOrganize { get; set; } = true;

@@ -156,7 +156,7 @@ public static class WorkOrganizer
                     foreach (var cid in targets)
                     {
                         var entries = await client.GetEntriesAsync(cid, ct);
-                        if (!entries.Any(f => f.Name == "movie.nfo") || posterBytes != null && !entries.Any(f => f.Name == posterName))
+                        if (!entries.Any(f => string.Equals(f.Name, "movie.nfo", StringComparison.OrdinalIgnoreCase)) || posterBytes != null && !entries.Any(f => string.Equals(f.Name, posterName, StringComparison.OrdinalIgnoreCase)))
                             throw new InvalidOperationException("上传已返回，但目录核验尚未找到全部海报/NFO，稍后重试。");
                     }
                     Update(work.Id, w => { w.OrganizationStatus = artworkError.Length == 0 ? "整理完成：视频已重命名，海报/NFO已核验" : "视频和NFO已整理，封面待补传"; w.OrganizationError = artworkError; w.PosterFileName = posterName; if (artworkError.Length == 0) { w.OrganizedAt = DateTimeOffset.Now; w.OrganizedTaskCount = w.Tasks.Count(t => t.Status == "已完成"); } });

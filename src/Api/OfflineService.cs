@@ -538,7 +538,7 @@ public sealed class OfflineService : IService
             {
                 var tasks = works
                     .SelectMany(x => x.Tasks)
-                    .Where(x => x.InfoHash == request.InfoHash);
+                    .Where(x => x.InfoHash == request.InfoHash.Trim());
                 foreach (var task in tasks)
                 {
                     task.Status = "重试中";

@@ -79,6 +79,12 @@ public sealed class OfflineServiceTests
         Assert.False(tooMany.Success);
         Assert.Contains("超过每部作品上限 1 条", tooMany.Message);
         Assert.Equal(2, TaskStore.GetAll().Count);
+
+        // Left unset, the parent folder is 115's root.
+        host.Plugin.Configuration.ParentCid = new PluginConfiguration().ParentCid;
+        var atRoot = await Submit(new { Title = "Root", Links = new[] { TestHost.Magnet('f', "f.mp4") } });
+        Assert.True(atRoot.Success, atRoot.Message);
+        Assert.Contains(((FoldersResponse)await Service.Get(new FoldersRequest { Cid = "0" })).Folders, f => f.Cid == atRoot.FolderCid);
     }
 
     [Fact]
@@ -100,6 +106,11 @@ public sealed class OfflineServiceTests
         Assert.Equal("下载中", TaskStore.GetAll().Single().Tasks.Single().Status);
 
         Assert.Equal("任务InfoHash为空。", ((ActionResponse)await Service.Post(new RetryRequest())).Message);
+
+        // A damaged store is moved aside, not overwritten, when a retry updates it.
+        File.AppendAllText(Path.Combine(host.Plugin.DataDirectory, "jobs.json"), "[{");
+        await Service.Post(new RetryRequest { InfoHash = task.InfoHash });
+        Assert.Contains(task.InfoHash, File.ReadAllText(Assert.Single(Directory.GetFiles(host.Plugin.DataDirectory, "jobs.json.corrupt-*"))));
     }
 
     [Fact]
