@@ -1,15 +1,4 @@
-using MediaBrowser.Common.Plugins;
-using MediaBrowser.Model.Plugins;
-using MediaBrowser.Model.Serialization;
-using System.Net.Http;
-using System.Text.Json;
-using MediaBrowser.Controller;
-using System.Security.Cryptography;
-using MediaBrowser.Controller.Plugins;
-
 namespace Emby115Offline;
-
-#region fz
 
 /// <summary>
 /// Immutable positional record: value equality compares all six fields, so two snapshots of one
@@ -17,5 +6,3 @@ namespace Emby115Offline;
 /// given.
 /// </summary>
 public sealed record RemoteTaskInfo(string InfoHash, string Name, int Status, double Percent, string Link, string FolderCid = "");
-
-#endregion
