@@ -1,15 +1,17 @@
 using System.Reflection;
 using MediaBrowser.Common.Configuration;
 using MediaBrowser.Common.Plugins;
+using MediaBrowser.Controller.Plugins;
 using MediaBrowser.Model.Drawing;
 using MediaBrowser.Model.Logging;
 using MediaBrowser.Model.Plugins;
 using MediaBrowser.Model.Serialization;
 using System.Security.Cryptography;
+using System.Text;
 
 namespace Emby115Offline;
 
-public sealed class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages, MediaBrowser.Controller.Plugins.IServerEntryPoint, IDisposable, IHasThumbImage
+public sealed class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages, IServerEntryPoint, IDisposable, IHasThumbImage
 {
     public static readonly Guid PluginGuid = Guid.Parse("a74d0b5f-0b72-4a7c-ae5f-1150ff1e0001");
     private readonly ILogger _logger;
@@ -114,7 +116,7 @@ public sealed class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages, Medi
         // A fresh random nonce per call is required because the key is reused; repeating a nonce
         // under one GCM key exposes the plaintext.
         var nonce = RandomNumberGenerator.GetBytes(12);
-        var data = System.Text.Encoding.UTF8.GetBytes(plainText);
+        var data = Encoding.UTF8.GetBytes(plainText);
         var output = new byte[data.Length];
         var tag = new byte[16];
         using var aes = new AesGcm(key, 16);
@@ -137,7 +139,7 @@ public sealed class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages, Medi
         var output = new byte[ciphertext.Length];
         using var aes = new AesGcm(key, 16);
         aes.Decrypt(nonce, ciphertext, tag, output);
-        return System.Text.Encoding.UTF8.GetString(output);
+        return Encoding.UTF8.GetString(output);
     }
 
     private byte[] LoadOrCreateKey()

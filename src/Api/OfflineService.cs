@@ -1,4 +1,7 @@
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using MediaBrowser.Model.Services;
 
 namespace Emby115Offline.Api;
@@ -174,7 +177,7 @@ public sealed class OfflineService : IService
             var all = TaskStore.GetAll();
             // A source key is kept only if it is "ltx:" followed by 1 to 80 characters from
             // [A-Za-z0-9_-]. Anything else becomes empty and plays no part in matching.
-            var sourceKey = System.Text.RegularExpressions.Regex.IsMatch(
+            var sourceKey = Regex.IsMatch(
                 payload.SourceKey ?? "", "^ltx:[A-Za-z0-9_-]{1,80}$")
                 ? payload.SourceKey!
                 : "";
@@ -260,7 +263,7 @@ public sealed class OfflineService : IService
                     SourceKey = sourceKey,
                     SourceUrl = sourceUrl,
                     PosterUrl = SafeUrl(payload.PosterUrl),
-                    Year = System.Text.RegularExpressions.Regex.Match(
+                    Year = Regex.Match(
                         payload.Year ?? "", @"(?:19|20)\d{2}").Value,
                     Category = string.IsNullOrWhiteSpace(payload.Category)
                         ? "其他"
@@ -321,7 +324,7 @@ public sealed class OfflineService : IService
                 };
             }
 
-            var year = System.Text.RegularExpressions.Regex.Match(
+            var year = Regex.Match(
                 payload.Year ?? string.Empty,
                 @"(?:19|20)\d{2}")
                 .Value;
@@ -340,8 +343,8 @@ public sealed class OfflineService : IService
                 // Two titles that clean to the same name therefore land in different folders, and
                 // a resubmit of the same source gets the same suffix.
                 var suffix = Convert.ToHexString(
-                    System.Security.Cryptography.SHA256.HashData(
-                        System.Text.Encoding.UTF8.GetBytes(identity)))[..10];
+                    SHA256.HashData(
+                        Encoding.UTF8.GetBytes(identity)))[..10];
                 folderName += $" [{suffix}]";
             }
             // The work's existing folder is reused. Otherwise the folder is looked up or created
@@ -650,11 +653,11 @@ public sealed class OfflineService : IService
     private static string CleanTitle(string? value)
     {
         var title = (value ?? string.Empty).Trim();
-        title = System.Text.RegularExpressions.Regex.Replace(
+        title = Regex.Replace(
             title, @"[\r\n\t]+", " ");
-        title = System.Text.RegularExpressions.Regex.Replace(
+        title = Regex.Replace(
             title, @"[<>:""/\\|?*]", " ");
-        title = System.Text.RegularExpressions.Regex.Replace(
+        title = Regex.Replace(
             title, @"\s{2,}", " ").Trim('.', ' ');
         return title.Length > 120 ? title[..120].Trim() : title;
     }
@@ -697,9 +700,9 @@ public sealed class OfflineService : IService
         // A magnet's btih, in hex or base32, becomes "bt:" plus upper-case hex. Tracker or name
         // parameters that differ between copies of one magnet therefore do not make it look like a
         // new link.
-        var bt = System.Text.RegularExpressions.Regex.Match(
+        var bt = Regex.Match(
             value, @"(?:xt=urn:btih:|btih:)([a-f0-9]{40}|[a-z2-7]{32})",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            RegexOptions.IgnoreCase);
         if (bt.Success)
         {
             return "bt:" + NormalizeBtHash(bt.Groups[1].Value);
@@ -708,9 +711,9 @@ public sealed class OfflineService : IService
         {
             var parts = value.Split('|');
             if (parts.Length >= 5
-                && System.Text.RegularExpressions.Regex.IsMatch(
+                && Regex.IsMatch(
                     parts[4], "^[a-f0-9]{32}$",
-                    System.Text.RegularExpressions.RegexOptions.IgnoreCase)
+                    RegexOptions.IgnoreCase)
                 && long.TryParse(parts[3], out var ed2kSize))
             {
                 return $"ed2k:{parts[4].ToUpperInvariant()}:{ed2kSize}";
@@ -762,9 +765,9 @@ public sealed class OfflineService : IService
 
     private static string ExtractInfoHash(string link)
     {
-        var match = System.Text.RegularExpressions.Regex.Match(
+        var match = Regex.Match(
             link, @"btih:([A-Fa-f0-9]{40}|[A-Za-z2-7]{32})",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            RegexOptions.IgnoreCase);
         return match.Success
             ? NormalizeBtHash(match.Groups[1].Value)
             : string.Empty;
