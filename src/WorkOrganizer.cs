@@ -31,7 +31,7 @@ public static class WorkOrganizer
         byte[] bytes = Convert.FromBase64String(comma < 0 ? data : data[(comma + 1)..]);
         if (bytes.Length == 0 || bytes.Length > 8 * 1024 * 1024) throw new InvalidOperationException("封面超过8MB。");
         string target = ArtworkBase(url) + ImageExtension(bytes);
-        string directory = Path.GetDirectoryName(target)!; Directory.CreateDirectory(directory);
+        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
         string temp = target + "." + Guid.NewGuid().ToString("N") + ".tmp";
         File.WriteAllBytes(temp, bytes); File.Move(temp, target, true);
     }
@@ -109,17 +109,17 @@ public static class WorkOrganizer
             var pending = TaskStore.GetAll().Where(w => w.Tasks.Any(t => t.Status == "已完成" && t.VerifiedAt.HasValue) && (!w.OrganizedAt.HasValue || w.OrganizedTaskCount < w.Tasks.Count(t => t.Status == "已完成")) && (!w.OrganizationLastAttempt.HasValue || DateTimeOffset.Now - w.OrganizationLastAttempt.Value > TimeSpan.FromMinutes(5))).Take(2).ToList();
             var client = new P115Client(plugin.GetCookie()); var expected = await client.GetFoldersAsync(plugin.Configuration.ParentCid, ct);
             var allowed = expected.Select(f => f.Cid).ToHashSet();
-            foreach (var originalWork in pending)
+            foreach (var work in pending)
             {
                 ct.ThrowIfCancellationRequested();
-                if (!IsManagedFolder(originalWork, plugin.Configuration.ParentCid))
-                { Update(originalWork.Id, w => { w.OrganizationStatus = "115原有任务：保留原目录，未自动整理"; w.OrganizedAt = DateTimeOffset.Now; w.OrganizedTaskCount = w.Tasks.Count(t => t.Status == "已完成"); }); continue; }
-                if (!allowed.Contains(originalWork.FolderCid))
-                { Update(originalWork.Id, w => { w.OrganizationStatus = "作品目录已删除或不在指定根目录，未整理"; w.OrganizationError = "目录核验未通过，未操作根目录或其他文件夹。"; w.OrganizedAt = DateTimeOffset.Now; w.OrganizedTaskCount = w.Tasks.Count(t => t.Status == "已完成"); }); continue; }
-                Update(originalWork.Id, w => { w.OrganizationStatus = "正在整理"; w.OrganizationError = ""; w.OrganizationLastAttempt = DateTimeOffset.Now; });
+                if (!IsManagedFolder(work, plugin.Configuration.ParentCid))
+                { Update(work.Id, w => { w.OrganizationStatus = "115原有任务：保留原目录，未自动整理"; w.OrganizedAt = DateTimeOffset.Now; w.OrganizedTaskCount = w.Tasks.Count(t => t.Status == "已完成"); }); continue; }
+                if (!allowed.Contains(work.FolderCid))
+                { Update(work.Id, w => { w.OrganizationStatus = "作品目录已删除或不在指定根目录，未整理"; w.OrganizationError = "目录核验未通过，未操作根目录或其他文件夹。"; w.OrganizedAt = DateTimeOffset.Now; w.OrganizedTaskCount = w.Tasks.Count(t => t.Status == "已完成"); }); continue; }
+                Update(work.Id, w => { w.OrganizationStatus = "正在整理"; w.OrganizationError = ""; w.OrganizationLastAttempt = DateTimeOffset.Now; });
                 try
                 {
-                    var work = originalWork; await EnrichAsync(work, ct);
+                    await EnrichAsync(work, ct);
                     Update(work.Id, w => { w.OriginalTitle = work.OriginalTitle; w.ReleaseDate = work.ReleaseDate; w.Studio = work.Studio; w.Actors = work.Actors; w.Rating = work.Rating; w.Votes = work.Votes; w.PosterUrl = work.PosterUrl; });
                     var folders = new Dictionary<string, List<RemoteFile>>(); async Task Collect(string cid, int depth)
                     { if (depth > 3 || folders.Count >= 30) throw new InvalidOperationException("作品目录层级过深或子目录过多，已停止整理。"); var entries = await client.GetEntriesAsync(cid, ct); folders[cid] = entries; foreach (var child in entries.Where(e => e.IsDirectory)) await Collect(child.Id, depth + 1); }
@@ -162,7 +162,7 @@ public static class WorkOrganizer
                     Update(work.Id, w => { w.OrganizationStatus = artworkError.Length == 0 ? "整理完成：视频已重命名，海报/NFO已核验" : "视频和NFO已整理，封面待补传"; w.OrganizationError = artworkError; w.PosterFileName = posterName; if (artworkError.Length == 0) { w.OrganizedAt = DateTimeOffset.Now; w.OrganizedTaskCount = w.Tasks.Count(t => t.Status == "已完成"); } });
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
-                catch (Exception ex) { Update(originalWork.Id, w => { w.OrganizationStatus = "整理未完成，可重试"; w.OrganizationError = ex.Message; }); }
+                catch (Exception ex) { Update(work.Id, w => { w.OrganizationStatus = "整理未完成，可重试"; w.OrganizationError = ex.Message; }); }
             }
         }
         finally { Gate.Release(); }

@@ -72,9 +72,7 @@ public sealed class OfflineService : IService
     {
         try
         {
-            var client = CreateClient();
-            var cid = Current.Configuration.ParentCid;
-            var folders = await client.GetFoldersAsync(cid);
+            var folders = await CreateClient().GetFoldersAsync(Current.Configuration.ParentCid);
             return new TestConnectionResponse
             {
                 Success = true,
@@ -293,7 +291,7 @@ public sealed class OfflineService : IService
             {
                 try
                 {
-                    Reconcile(await CreateClient().GetTaskListAsync());
+                    Reconcile(await client.GetTaskListAsync());
                 }
                 catch
                 {
