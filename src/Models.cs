@@ -63,15 +63,7 @@ public static class TaskStore
     {
         lock (Gate)
         {
-            // A missing store reads as an empty list.
-            if (!File.Exists(StorePath)) return [];
-            try { return JsonSerializer.Deserialize<List<WorkRecord>>(File.ReadAllText(StorePath), JsonOptions) ?? []; }
-            catch
-            {
-                var backup = StorePath + ".corrupt-" + DateTime.Now.ToString("yyyyMMddHHmmss");
-                File.Move(StorePath, backup, true);
-                return [];
-            }
+            return ReadUnsafe();
         }
     }
 
@@ -135,13 +127,15 @@ public static class TaskStore
 
     private static List<WorkRecord> ReadUnsafe()
     {
+        // A missing store reads as an empty list.
         if (!File.Exists(StorePath)) return [];
-        // As in GetAll, a corrupt file is moved aside before it reads as empty, so the following
-        // write does not overwrite it.
+        // A corrupt file is moved aside before it reads as empty, so a following write does not
+        // overwrite it.
         try { return JsonSerializer.Deserialize<List<WorkRecord>>(File.ReadAllText(StorePath), JsonOptions) ?? []; }
         catch
         {
-            File.Move(StorePath, StorePath + ".corrupt-" + DateTime.Now.ToString("yyyyMMddHHmmss"), true);
+            var backup = StorePath + ".corrupt-" + DateTime.Now.ToString("yyyyMMddHHmmss");
+            File.Move(StorePath, backup, true);
             return [];
         }
     }
